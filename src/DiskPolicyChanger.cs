@@ -159,4 +159,79 @@ public class DiskPolicyChanger
         public byte WriteCacheEnableOverride;
     }
 
+    // Opens the disk (\\.\PHYSICALDRIVEn) for the hot-plug and cache requests; the handle is invalid when it can't
+    private static SafeFileHandle OpenDisk(string devicePhysicalPath)
+    {
+        return CreateFile(devicePhysicalPath, FileAccess.ReadWrite, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+    }
+
+    // Reads the disk's hot-plug setting: "Quick Removal" when DeviceHotplug is set, "Better Performance" when it is clear
+    public static string GetStorageRemovalPolicy(string deviceId, out byte installedPolicy)
+    {
+        installedPolicy = 0;
+        using (SafeFileHandle handle = OpenDisk(deviceId))
+        {
+            uint bytesReturned = 0;
+            object hotplugInfo = new STORAGE_HOTPLUG_INFO();
+            if (handle.IsInvalid || !DeviceIoControl(handle, IOControlCode.StorageGetHotPlugInformation, null, 0, hotplugInfo, MarshalHelper.SizeOf<STORAGE_HOTPLUG_INFO>(), ref bytesReturned, IntPtr.Zero))
+            {
+                return "Unknown";
+            }
+            installedPolicy = ((STORAGE_HOTPLUG_INFO)hotplugInfo).DeviceHotplug;
+        }
+        return installedPolicy != 0 ? "Quick Removal" : "Better Performance";
+    }
+
+    // Sets the disk's DeviceHotplug to quickRemoval; returns whether the write succeeded
+    public static bool SetStorageRemovalPolicy(string devicePhysicalPath, byte installedPolicy, bool quickRemoval)
+    {
+        using (SafeFileHandle handle = OpenDisk(devicePhysicalPath))
+        {
+            uint size = MarshalHelper.SizeOf<STORAGE_HOTPLUG_INFO>();
+            uint bytesReturned = 0;
+            object current = new STORAGE_HOTPLUG_INFO();
+            if (handle.IsInvalid || !DeviceIoControl(handle, IOControlCode.StorageGetHotPlugInformation, null, 0, current, size, ref bytesReturned, IntPtr.Zero))
+            {
+                return false;
+            }
+
+            STORAGE_HOTPLUG_INFO hotplugInfo = (STORAGE_HOTPLUG_INFO)current;
+            hotplugInfo.Size = size;
+            hotplugInfo.DeviceHotplug = (byte)(quickRemoval ? 1 : 0);
+            return DeviceIoControl(handle, IOControlCode.StorageSetHotPlugInformation, hotplugInfo, size, null, 0, ref bytesReturned, IntPtr.Zero);
+        }
+    }
+
+    // Turns the disk's write cache on or off; returns whether the write succeeded
+    public static bool SetDiskCachePolicy(string devicePhysicalPath, bool writeCacheEnabled)
+    {
+        using (SafeFileHandle handle = OpenDisk(devicePhysicalPath))
+        {
+            if (handle.IsInvalid)
+            {
+                return false;
+            }
+
+            uint size = MarshalHelper.SizeOf<DISK_CACHE_INFORMATION>();
+            uint bytesReturned = 0;
+            IntPtr buffer = Marshal.AllocHGlobal((int)size);
+            try
+            {
+                if (!DeviceIoControl(handle, IOControlCode.DiskGetCacheInformation, IntPtr.Zero, 0, buffer, size, ref bytesReturned, IntPtr.Zero))
+                {
+                    return false;
+                }
+
+                DISK_CACHE_INFORMATION cacheInfo = buffer.ToStructure<DISK_CACHE_INFORMATION>();
+                cacheInfo.WriteCacheEnabled = (byte)(writeCacheEnabled ? 1 : 0);
+                cacheInfo.StructureTo(buffer);
+                return DeviceIoControl(handle, IOControlCode.DiskSetCacheInformation, buffer, size, IntPtr.Zero, 0, ref bytesReturned, IntPtr.Zero);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+    }
+
 }
