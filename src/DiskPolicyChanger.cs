@@ -165,19 +165,28 @@ public class DiskPolicyChanger
         return CreateFile(devicePhysicalPath, FileAccess.ReadWrite, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
     }
 
+    // Reads the disk's STORAGE_HOTPLUG_INFO; false when the handle is invalid or the read fails
+    private static bool ReadHotplugInfo(SafeFileHandle handle, out STORAGE_HOTPLUG_INFO hotplugInfo)
+    {
+        uint bytesReturned = 0;
+        object box = new STORAGE_HOTPLUG_INFO();
+        bool read = !handle.IsInvalid && DeviceIoControl(handle, IOControlCode.StorageGetHotPlugInformation, null, 0, box, MarshalHelper.SizeOf<STORAGE_HOTPLUG_INFO>(), ref bytesReturned, IntPtr.Zero);
+        hotplugInfo = (STORAGE_HOTPLUG_INFO)box;
+        return read;
+    }
+
     // Reads the disk's hot-plug setting: "Quick Removal" when DeviceHotplug is set, "Better Performance" when it is clear
     public static string GetStorageRemovalPolicy(string deviceId, out byte installedPolicy)
     {
         installedPolicy = 0;
         using (SafeFileHandle handle = OpenDisk(deviceId))
         {
-            uint bytesReturned = 0;
-            object hotplugInfo = new STORAGE_HOTPLUG_INFO();
-            if (handle.IsInvalid || !DeviceIoControl(handle, IOControlCode.StorageGetHotPlugInformation, null, 0, hotplugInfo, MarshalHelper.SizeOf<STORAGE_HOTPLUG_INFO>(), ref bytesReturned, IntPtr.Zero))
+            STORAGE_HOTPLUG_INFO hotplugInfo;
+            if (!ReadHotplugInfo(handle, out hotplugInfo))
             {
                 return "Unknown";
             }
-            installedPolicy = ((STORAGE_HOTPLUG_INFO)hotplugInfo).DeviceHotplug;
+            installedPolicy = hotplugInfo.DeviceHotplug;
         }
         return installedPolicy != 0 ? "Quick Removal" : "Better Performance";
     }
@@ -187,15 +196,14 @@ public class DiskPolicyChanger
     {
         using (SafeFileHandle handle = OpenDisk(devicePhysicalPath))
         {
-            uint size = MarshalHelper.SizeOf<STORAGE_HOTPLUG_INFO>();
-            uint bytesReturned = 0;
-            object current = new STORAGE_HOTPLUG_INFO();
-            if (handle.IsInvalid || !DeviceIoControl(handle, IOControlCode.StorageGetHotPlugInformation, null, 0, current, size, ref bytesReturned, IntPtr.Zero))
+            STORAGE_HOTPLUG_INFO hotplugInfo;
+            if (!ReadHotplugInfo(handle, out hotplugInfo))
             {
                 return false;
             }
 
-            STORAGE_HOTPLUG_INFO hotplugInfo = (STORAGE_HOTPLUG_INFO)current;
+            uint size = MarshalHelper.SizeOf<STORAGE_HOTPLUG_INFO>();
+            uint bytesReturned = 0;
             hotplugInfo.Size = size;
             hotplugInfo.DeviceHotplug = (byte)(quickRemoval ? 1 : 0);
             return DeviceIoControl(handle, IOControlCode.StorageSetHotPlugInformation, hotplugInfo, size, null, 0, ref bytesReturned, IntPtr.Zero);
