@@ -215,11 +215,11 @@ public class DeviceRemovalPolicy
         switch (policy)
         {
             case CM_REMOVAL_POLICY_EXPECT_NO_REMOVAL:
-                return "Expect No Removal (Better Performance)";
+                return "Expect No Removal";
             case CM_REMOVAL_POLICY_EXPECT_ORDERLY_REMOVAL:
-                return "Expect Orderly Removal (Quick Removal)";
+                return "Expect Orderly Removal (Better Performance)";
             case CM_REMOVAL_POLICY_EXPECT_SURPRISE_REMOVAL:
-                return "Expect Surprise Removal";
+                return "Expect Surprise Removal (Quick Removal)";
             default:
                 return "Unknown Removal Policy";
         }

@@ -148,6 +148,13 @@ public class JobsTests : IDisposable
         Assert.StartsWith("Error|", Assert.Single(Choose(form, "BetterPerformance_Click")));
         Assert.Empty(Items(form));
 
+        // A disk that refuses the hot-plug change keeps its write cache off.
+        WriteTable(Internal, HardDisk.Replace("|2|0|0", "|2||0"));
+        Field<ToolStripMenuItem>(form, "refreshMenuItem").PerformClick();
+        Assert.EndsWith("- Unknown", Items(form)[0]);
+        Assert.StartsWith("Error|", Assert.Single(Choose(form, "BetterPerformance_Click")));
+        Assert.Contains("|F:,G:|2||0", File.ReadAllText("disks.txt"));
+
         byte installedPolicy;
         Assert.Equal("Unknown", DiskPolicyChanger.GetStorageRemovalPolicy(@"\\.\PHYSICALDRIVE1", out installedPolicy));
         Assert.Equal(0, installedPolicy);

@@ -22,6 +22,7 @@ namespace BelteTra
         private System.Timers.Timer diskPollingTimer;
         private Panel panel1;
         private Panel panel2;
+        private ContextMenuStrip contextMenu;
 
         public MainForm()
         {
@@ -183,16 +184,15 @@ namespace BelteTra
 
                 // check if it needs to updated
                 bool needToUpdate = false;
-                // A different item count always forces a rebuild; with equal counts the items are
-                // compared in order.
+                // A different item count always forces a rebuild; with equal counts each scratch
+                // item is looked up in the visible list, which sorts its items.
                 if (lstDisksTemp.Items.Count == lstDisks.Items.Count)
                 {
                     for (int i = 0; i < lstDisksTemp.Items.Count; i++)
                     {
-                        // ListViewItem.ToString() is built from the item's text, so only the
-                        // displayed text is compared and a Tag change alone does not trigger a
-                        // rebuild.
-                        if(lstDisksTemp.Items[i].ToString() != lstDisks.Items[i].ToString()) 
+                        // The lookup matches the item's text, so only the displayed text is
+                        // compared and a Tag change alone does not trigger a rebuild.
+                        if(lstDisks.FindItemWithText(lstDisksTemp.Items[i].Text) == null) 
                         { 
                             needToUpdate = true;
                             break;
@@ -302,8 +302,10 @@ namespace BelteTra
             {
                 if (lstDisks.SelectedItems.Count > 0)
                 {
+                    // The menu shown by the previous click has closed by now, so it is disposed
+                    contextMenu?.Dispose();
                     // Show a context menu with options like "better performance"
-                    ContextMenuStrip contextMenu = new ContextMenuStrip();
+                    contextMenu = new ContextMenuStrip();
                     ToolStripMenuItem betterPerformance = new ToolStripMenuItem("Better Performance");
                     ToolStripMenuItem quickRemoval = new ToolStripMenuItem("Quick Removal");
 
@@ -345,9 +347,9 @@ namespace BelteTra
                 {
                     MessageBox.Show($"Failed to set disk policy for Disk {diskIndex}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-                // Write caching is enabled whether or not the removal policy call succeeded; the
-                // Quick Removal path makes no cache call.
-                DiskPolicyChanger.SetDiskCachePolicy(devicePhysicalPath, true);
+                // Write caching is enabled only once the removal policy call succeeded; the Quick
+                // Removal path makes no cache call.
+                if (betterPerfStatus) { DiskPolicyChanger.SetDiskCachePolicy(devicePhysicalPath, true); }
                 // Refreshes at once so the new policy shows without waiting for the next poll.
                 LoadExternalDisks();
             }

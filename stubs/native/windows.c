@@ -90,12 +90,14 @@ static Row *find(Row *rows, int count, unsigned long index)
     return NULL;
 }
 
-/* Reads one numeric column of disk `index` into *value; 0 with errno set when the disk is gone. */
+/* Reads one numeric column of disk `index` into *value; 0 with errno set when the disk is gone or the
+ * column is empty (a device that does not answer that request). */
 static int get_value(unsigned long index, int column, int *value)
 {
     Row rows[MAX_ROWS];
     Row *row = find(rows, load(rows), index);
     if (!row) return fail(ERROR_FILE_NOT_FOUND);
+    if (!*row->field[column]) return fail(ERROR_INVALID_FUNCTION);
     *value = atoi(row->field[column]);
     return 1;
 }
