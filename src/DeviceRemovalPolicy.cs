@@ -18,7 +18,7 @@ public class DeviceRemovalPolicy
     private const int ERROR_INSUFFICIENT_BUFFER = 122;
 
     // Device removal policy enums
-    private const uint CM_REMOVAL_POLICY_EXPECT_NO_REMOVAL = 0x00000001;
+    internal const uint CM_REMOVAL_POLICY_EXPECT_NO_REMOVAL = 0x00000001;
     private const uint CM_REMOVAL_POLICY_EXPECT_ORDERLY_REMOVAL = 0x00000002;
     private const uint CM_REMOVAL_POLICY_EXPECT_SURPRISE_REMOVAL = 0x00000003;
 

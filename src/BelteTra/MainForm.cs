@@ -162,7 +162,7 @@ namespace BelteTra
                     if (interfaceType.Contains("USB") || interfaceType.Contains("SCSI"))
                     {
                         // External USB/SCSI drives usually have a valid MediaType or are marked as "Removable"
-                        if (!string.IsNullOrEmpty(mediaType) && (mediaType.Contains("External") || mediaType.Contains("Removable") || removalPolicy != 0x1))
+                        if (!string.IsNullOrEmpty(mediaType) && (mediaType.Contains("External") || mediaType.Contains("Removable") || removalPolicy != DeviceRemovalPolicy.CM_REMOVAL_POLICY_EXPECT_NO_REMOVAL))
                         {
                             string model = disk["Model"].ToString();
                             string index = disk["Index"]?.ToString() ?? "Unknown";
