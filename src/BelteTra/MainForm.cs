@@ -208,7 +208,7 @@ namespace BelteTra
 
                 lstDisks.Items.Clear();
 
-                // Copy listDisksTemp to lstDisks
+                // Copy lstDisksTemp to lstDisks
                 foreach (ListViewItem item in lstDisksTemp.Items)
                 {
                     lstDisks.Items.Add((ListViewItem)item.Clone());
