@@ -147,8 +147,7 @@ public class DeviceRemovalPolicy
     {
         // Spaces are stripped, case is ignored and a substring is enough: "usb stor" becomes
         // "USBSTOR" and matches the first drive containing it.
-        string deviceIDTest = deviceID.Replace(@" ", "").ToUpperInvariant();
-        return currentDeviceID.ToUpperInvariant().Contains(deviceIDTest);
+        return currentDeviceID.ToUpperInvariant().Contains(deviceID.Replace(" ", "").ToUpperInvariant());
     }
 
     // Method to get the device instance ID
