@@ -342,14 +342,14 @@ namespace BelteTra
                 if (betterPerfStatus)
                 {
                     MessageBox.Show($"[Disk {diskIndex}] disk policy set to Better Performance", "Policy Update", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    // Write caching is enabled only once the removal policy call succeeded; the
+                    // Quick Removal path makes no cache call.
+                    DiskPolicyChanger.SetDiskCachePolicy(devicePhysicalPath, true);
                 }
                 else
                 {
                     MessageBox.Show($"Failed to set disk policy for Disk {diskIndex}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-                // Write caching is enabled only once the removal policy call succeeded; the Quick
-                // Removal path makes no cache call.
-                if (betterPerfStatus) { DiskPolicyChanger.SetDiskCachePolicy(devicePhysicalPath, true); }
                 // Refreshes at once so the new policy shows without waiting for the next poll.
                 LoadExternalDisks();
             }
